@@ -1,0 +1,855 @@
+namespace BraviVio {
+    using System;
+    using System.Runtime.InteropServices;
+
+   public class MAPIInit {
+      public uint ulVersion;
+
+      public uint ulFlags;
+
+      public unsafe static void Initialize(string userName, string regKey) {
+         sbyte* userNameA, regKeyA;
+         System.IntPtr regKeyPtr;
+         // Both strings are copied to unmanaged ANSI buffers because the native call takes narrow
+         // char pointers; the buffers are freed only after the call returns, so they must stay
+         // alive for its whole duration.
+         System.IntPtr userNamePtr = Marshal.StringToHGlobalAnsi(userName);
+         userNameA = (sbyte*)userNamePtr.ToPointer();
+         regKeyPtr = Marshal.StringToHGlobalAnsi(regKey);
+         regKeyA = (sbyte*)regKeyPtr.ToPointer();
+         // If this call throws, the two HGlobal buffers above are not freed, since there is no
+         // try/finally around it.
+         Module1.abh(userNameA, regKeyA);
+         Marshal.FreeHGlobal(userNamePtr);
+         Marshal.FreeHGlobal(regKeyPtr);
+      }
+
+      /// <summary>
+      /// OLE is shut down before MAPI here; keep this order paired with whatever Initialize set up.
+      /// </summary>
+      public static void Uninitialize() {
+         Module1.OleUninitialize();
+         Module1.MAPIUninitialize();
+      }
+
+      /// <summary>
+      /// Always reports false; the _logModeDll field is not consulted.
+      /// </summary>
+      public static bool IsLogModeDll() {
+         return false;
+      }
+
+      public MAPIInit() {
+         this.ulVersion = 0;
+         this.ulFlags = 0;
+      }
+
+      public bool _logModeDll;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using Microsoft.Win32;
+    using System.Runtime.InteropServices;
+    using System.ComponentModel;
+
+   public partial class MessageStore : IDisposable
+   {
+      internal unsafe IMsgStore* pIMessageStore;
+
+      internal unsafe _SBinary* pEntryId;
+
+      public StoreProviderTypes StoreProvider
+      {
+         get
+         {
+            return this._storeProvider;
+         }
+      }
+
+      public bool IsDefaultStore
+      {
+         get
+         {
+            return this._isDefaultStore;
+         }
+      }
+
+      /// <summary>
+      /// Starts with null native pointers and an empty name; the store is not usable until a
+      /// session fills these in.
+      /// </summary>
+      public unsafe MessageStore() {
+         this.pEntryId = null;
+         this.pIMessageStore = null;
+         this.StoreName = "";
+         this._storeProvider = StoreProviderTypes.Unknown;
+         this._isDefaultStore = false;
+      }
+
+      /// <summary>
+      /// Native handles are released only on an explicit Dispose; there is no finalizer path, so
+      /// undisposed instances keep their MAPI objects.
+      /// </summary>
+      protected virtual void Dispose(bool isDisposing) {
+         if (!isDisposing) {
+            return;
+         }
+         this.ReleaseResources();
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      public string StoreName;
+
+      public Session OwnerSession;
+
+      internal StoreProviderTypes _storeProvider;
+
+      internal bool _isDefaultStore;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   public class Session
+   {
+      public unsafe Session(bool debug) {
+         this._debug = debug;
+         this.m_lpMAPISession = null;
+         this.m_lpMessageStoreTable = null;
+         this.m_lpAddrBook = null;
+         this._storesList = null;
+      }
+
+      /// <summary>
+      /// Disposes every store, then drops the list, so stores obtained earlier must not be used
+      /// afterwards. The loop re-reads _storesList.Count on each pass.
+      /// </summary>
+      public void ReleaseStores() {
+         int index;
+         ArrayList stores = this._storesList;
+         if (stores != null) {
+            index = 0;
+            // An empty list skips the loop; a null list only leads to clearing the field.
+            if (0 < stores.Count) {
+               do {
+                  ((MessageStore)this._storesList[index]).Dispose();
+                  index = index + 1;
+               } while (index < this._storesList.Count);
+            }
+         }
+         this._storesList = null;
+      }
+
+      internal bool _debug;
+
+      internal unsafe IMAPISession* m_lpMAPISession;
+
+      internal unsafe IMAPITable* m_lpMessageStoreTable;
+
+      internal unsafe IAddrBook* m_lpAddrBook;
+
+      internal ArrayList _storesList;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   public partial class AddressBook : IDisposable
+   {
+      protected virtual void Dispose(bool isDisposing) {
+         if (!isDisposing) {
+            return;
+         }
+         this.ReleaseResources();
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      public string AddressBookName;
+
+      public Session OwnerSession;
+
+      private bool thisInvalid;
+
+      internal unsafe IMAPISession* thisMAPISessionP;
+
+      internal unsafe IAddrBook* thisAdrBookP;
+
+      internal unsafe IMAPIContainer* thisRootContainerP;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   public partial class AddressBookContainer : IDisposable
+   {
+      /// <summary>
+      /// Positions of the columns requested from the contents table; kColumnCount must equal the
+      /// number of columns listed before it.
+      /// </summary>
+      private enum ColumnIndex {
+         kColumnCount = 3,
+         kAdrType = 2,
+         kDisplayName = 1,
+         kEntryId = 0
+      }
+
+      protected virtual void Dispose(bool isDisposing) {
+         if (!isDisposing) {
+            return;
+         }
+         this.ReleaseResources();
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      public string Name;
+
+      public uint ContentCount;
+
+      internal bool thisInvalid;
+
+      internal unsafe _SBinary* thisEntryIDP;
+
+      internal unsafe IMAPIContainer* thisContainerP;
+
+      internal unsafe IMAPITable* thisContentsTableP;
+
+      internal unsafe IAddrBook* thisOwnerAdrBookP;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   public class FileUtilities {
+      public FileUtilities() {
+      }
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   internal partial class MailUser : IDisposable
+   {
+      /// <summary>
+      /// Takes over both pointers; ReleaseResources is then responsible for them.
+      /// </summary>
+      internal unsafe MailUser(IMailUser* pMessage, _SBinary* pEntryId) {
+         this._pIMailUser = pMessage;
+         this._pEntryId = pEntryId;
+      }
+
+      protected virtual void Dispose(bool isDisposing) {
+         if (!isDisposing) {
+            return;
+         }
+         this.ReleaseResources();
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      public string DisplayName;
+
+      internal unsafe IMailUser* _pIMailUser;
+
+      internal unsafe _SBinary* _pEntryId;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   public partial class MAPIFolder : IDisposable
+   {
+      /// <summary>
+      /// Column positions in the folder contents table row; kLastIndx is the count of columns, one
+      /// past kMsgSizeIndx.
+      /// </summary>
+      private enum ColumnIndex {
+         kLastIndx = 7,
+         kMsgSizeIndx = 6,
+         kMsgClassIndx = 5,
+         kMsgFlagsIndx = 4,
+         kSubjectIndx = 3,
+         kSentTimeIndx = 2,
+         kSenderNameIndx = 1,
+         kEntryIdIndx = 0
+      }
+
+      public ContainerClass DefaultItemType
+      {
+         get
+         {
+            return this.m_DefaultItemType;
+         }
+      }
+
+      protected virtual void Dispose(bool isDisposing) {
+         if (!isDisposing) {
+            return;
+         }
+         this.ReleaseResources();
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      public int ContentCount;
+
+      public string FolderName;
+
+      public string FullFolderPath;
+
+      public MessageStore OwnerStore;
+
+      public MAPIFolder ParentFolder;
+
+      internal unsafe IMAPIFolder* _pIMAPIFolder;
+
+      internal unsafe IMAPITable* _pContentsTable;
+
+      internal unsafe _SBinary* _pEntryId;
+
+      internal uint ContentUnreadCount;
+
+      internal ContainerClass m_DefaultItemType;
+
+      internal bool _isValidFolder;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   internal partial class Message : IDisposable
+   {
+      protected virtual void Dispose(bool isDisposing) {
+         if (!isDisposing) {
+            return;
+         }
+         this.ReleaseResources();
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      internal unsafe IMessage* _pIMessage;
+
+      internal unsafe _SBinary* _pEntryId;
+
+      public string _senderName;
+
+      public string _sentOn;
+
+      public string _subject;
+
+      public bool _read;
+
+      public Enum _messageClass;
+
+      public uint _messageSize;
+
+      public Session OwnerSession;
+   }
+}
+namespace BraviVio {
+    using System;
+    using Microsoft.Win32;
+    using System.Runtime.InteropServices;
+    using System.Collections;
+
+   public class Profile : IDisposable
+   {
+      /// <summary>
+      /// Shared by all Profile instances; it is not synchronised.
+      /// </summary>
+      private static int MaxSessionUID = 0;
+
+      private Profile(string profileName, bool isDefault) {
+         this._profileName = profileName;
+         this._isDefaultProfile = isDefault;
+      }
+
+      public bool IsDefault
+      {
+         get
+         {
+            return this._isDefaultProfile;
+         }
+      }
+
+      public string ProfileName
+      {
+         get
+         {
+            return this._profileName;
+         }
+      }
+
+      /// <summary>
+      /// Nothing to release; present so the IDisposable pattern matches the other types.
+      /// </summary>
+      protected virtual void Dispose(bool isDisposing) {
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      private string _profileName;
+
+      private bool _isDefaultProfile;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Runtime.InteropServices;
+
+   public partial class PSTSession : Session, IDisposable
+   {
+      /// <summary>
+      /// Separate from the counter in Profile, so the two sequences are independent.
+      /// </summary>
+      private static int MaxSessionUID = 0;
+
+      public string PSTFilePath
+      {
+         get
+         {
+            return this.thisPSTFilePath;
+         }
+      }
+
+      /// <summary>
+      /// Each pointer is nulled after being freed, so calling this twice does not free the same
+      /// buffer again.
+      /// </summary>
+      private unsafe void DeAllocate_temp_Resources() {
+         if (this.thisTempProfileNameA != null) {
+            Module1.ard(this.thisTempProfileNameA);
+            this.thisTempProfileNameA = null;
+         }
+         if (this.thisTempProfileNameW != null) {
+            Module1.ard(this.thisTempProfileNameW);
+            this.thisTempProfileNameW = null;
+         }
+      }
+
+      /// <summary>
+      /// Only the temporary profile name buffers are freed here; the profile admin and service
+      /// admin pointers are not released by this method.
+      /// </summary>
+      protected virtual void Dispose(bool isDisposing) {
+         if (!isDisposing) {
+            return;
+         }
+         this.DeAllocate_temp_Resources();
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      private unsafe IProfAdmin* thisIProfAdminP;
+
+      private unsafe IMsgServiceAdmin* thisIMsgServiceAdminP;
+
+      private unsafe _MAPIUID* thisMSUIDP;
+
+      private int thisSessionUID;
+
+      private string thisPSTFilePath;
+
+      private unsafe char* thisTempProfileNameW;
+
+      private unsafe sbyte* thisTempProfileNameA;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Runtime.InteropServices;
+
+   public class ExportSettings
+   {
+      public string OutputFolderPath;
+
+      public Enum MailFormat;
+
+      public Enum ExportPacking;
+
+      public ICollection<IExportItem> ExportItems;
+
+      public bool ReadUnreadSeparated;
+
+      public bool PreserveFolderHierarchy;
+
+      public bool MergeContacts;
+
+      public bool MergeCalendarEvents;
+
+      public bool ExportEML;
+
+      public bool WriteBEContacts;
+
+      /// <summary>
+      /// Upper size limit, in megabytes, for a single MBOX output file.
+      /// </summary>
+      public int MaxMBOXSizeInMB;
+
+      public bool ForceUnicodeInVCF;
+
+      public string CompromisedFileName;
+
+      public ExportSettings() {
+      }
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   internal partial class OutlookAssetsExportAgent : IExportAgent
+   {
+      protected void UpdateProgressPresenter(IProgressPresenter progressPresenter, int currentFolderCount, int sourceContentCount) {
+         // Label reads like "Overall : Items [ 12 / 40 ]", using the running exported count and
+         // the precomputed total.
+         progressPresenter.OverAllItemsLabel = "Overall : Items [ " + this._numberOfItemsExported.ToString() + " / " + this._totalItemsToExport.ToString() + " ]";
+         // Percentages are computed in double, so a zero sourceContentCount or _totalItemsToExport
+         // yields NaN or infinity rather than an exception. Example: 5 of 20 items in the folder
+         // gives 25.
+         progressPresenter.CurrentProgressValue = (double)currentFolderCount / (double)sourceContentCount * 100d;
+         progressPresenter.OverAllProgressValue = (double)this._numberOfItemsExported / (double)this._totalItemsToExport * 100d;
+      }
+
+      /// <summary>
+      /// Only sets a flag; the export loop has to poll _canceled to stop, so cancellation takes
+      /// effect at its next check rather than immediately.
+      /// </summary>
+      public virtual void Cancel() {
+         this._canceled = true;
+      }
+
+      protected virtual void Dispose(bool isDisposing) {
+      }
+
+      public void Dispose() {
+         this.Dispose(true);
+         GC.SuppressFinalize(this);
+      }
+
+      protected int _lastStoreSuffix;
+
+      protected int _lastPSTSuffix;
+
+      protected uint _totalItemsToExport;
+
+      protected uint _numberOfItemsExported;
+
+      /// <summary>
+      /// Volatile because Cancel may be called from another thread, such as a progress UI, while
+      /// the export runs.
+      /// </summary>
+      protected volatile bool _canceled;
+
+      protected ExportSettings _exportSettings;
+
+      protected uint _contactSuffix;
+
+      protected uint _calendarSuffix;
+
+      protected unsafe HINSTANCE__* _hInstance;
+
+      protected uint _refUID;
+
+      protected string _demoMessage;
+
+      protected string _fileStreamFailMessage;
+
+      protected StreamWriter _extendedLogWriter;
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Runtime.ExceptionServices;
+
+   internal class MSEntourageArchiveExportAgent : OutlookAssetsExportAgent
+   {
+      public MSEntourageArchiveExportAgent(ExportSettings exportSettings) : base(exportSettings) {
+      }
+
+      /// <summary>
+      /// Adds nothing to the base export; the archive behaviour comes from the base class and the
+      /// settings it was built with.
+      /// </summary>
+      public override ExportResult DoExport(IProgressPresenter progressPresenter, IExportItemHandler exportItemHandler, ILogger logger, string fullConversionReportPath) {
+         return base.DoExport(progressPresenter, exportItemHandler, logger, fullConversionReportPath);
+      }
+
+      /// <summary>
+      /// Lets corrupted-state exceptions raised while releasing native resources reach this method
+      /// instead of tearing down the process unseen.
+      /// </summary>
+      [HandleProcessCorruptedStateExceptions]
+      protected override void Dispose(bool isDisposing) {
+         base.Dispose(isDisposing);
+      }
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.Collections;
+
+   public class MailExportAgentFactory
+   {
+      /// <summary>
+      /// Returns null for any packing value other than kSeparateAssets or kMSEntourageArchive,
+      /// including kCombinedAssets, so callers must check the result. The cast throws if
+      /// ExportPacking holds an Enum of another type, and fails on null.
+      /// </summary>
+      public IExportAgent GetMailExportAgent(ExportSettings expSettingsRef) {
+         IExportAgent agent = null;
+         Enum packing = expSettingsRef.ExportPacking;
+         if ((ExportPackingType)packing == ExportPackingType.kSeparateAssets) {
+            agent = new OutlookAssetsExportAgent(expSettingsRef);
+         } else if ((ExportPackingType)packing == ExportPackingType.kMSEntourageArchive) {
+            agent = new MSEntourageArchiveExportAgent(expSettingsRef);
+         }
+         return agent;
+      }
+
+      public MailExportAgentFactory() {
+      }
+   }
+}
+namespace BraviVio {
+   /// <summary>
+   /// Numeric values are not in declaration order; code relying on the numbers must use these exact
+   /// values.
+   /// </summary>
+   public enum ContainerClass : int
+   {
+      Appointment = 1,
+      Contact = 2,
+      Journal = 3,
+      None = 7,
+      Note = 4,
+      StickyNote = 5,
+      Store = 0,
+      Task = 6,
+   }
+}
+namespace BraviVio {
+   /// <summary>
+   /// kMSEntourageArchive is 0, so a default ExportPackingType value selects the archive agent.
+   /// </summary>
+   public enum ExportPackingType : int
+   {
+      kCombinedAssets = 2,
+      kMSEntourageArchive = 0,
+      kSeparateAssets = 1,
+   }
+}
+namespace BraviVio {
+   /// <summary>
+   /// The numeric values differ from declaration order; Completed is 0.
+   /// </summary>
+   public enum ExportResult : int
+   {
+      Canceled = 1,
+      Completed = 0,
+      CompletedWithError = 3,
+      Failed = 2,
+   }
+}
+namespace BraviVio {
+   public enum ExportStatus : int
+   {
+      Begin = 1,
+      Canceled = 3,
+      Complete = 2,
+      Pending = 0,
+   }
+}
+namespace BraviVio {
+   public interface ICancelable
+   {
+      void Cancel();
+   }
+}
+namespace BraviVio {
+    using System;
+    using System.IO;
+    using System.Collections;
+    using System.Runtime.InteropServices;
+
+   public interface IExportAgent : ICancelable, IDisposable
+   {
+      ExportResult DoExport(IProgressPresenter progressPresenter, IExportItemHandler exportItemHandler, ILogger logger, string fullConversionReportPath);
+   }
+}
+namespace BraviVio {
+   public interface IExportItemABContainer : IExportItem
+   {
+      AddressBookContainer ABContainer { get; }
+   }
+}
+namespace BraviVio {
+   public interface IExportItemHandler
+   {
+      void NotifyStatusChanged(ExportStatus newStatus, IExportItem forThis);
+   }
+}
+namespace BraviVio {
+   public interface IExportItemMAPIFolder : IExportItem
+   {
+      MAPIFolder Folder { get; }
+   }
+}
+namespace BraviVio {
+   public interface ILogger
+   {
+      void WriteLog(string logString);
+   }
+}
+namespace BraviVio {
+   public interface IProgressPresenter
+   {
+      ICancelable Cancelable { set; }
+      double CurrentProgressValue { set; }
+      string CurrentProgressLabel { set; }
+      double OverAllProgressValue { set; }
+      string OverAllFoldersLabel { set; }
+      string OverAllItemsLabel { set; }
+      string ProgressMessage { set; }
+   }
+}
+namespace BraviVio {
+   public enum MailFormatType : int
+   {
+      kExportFormatEML = 0,
+      kExportFormatMBOX = 1,
+   }
+}
+namespace BraviVio {
+   /// <summary>
+   /// Differs from ContainerClass: Appointment is 0 here, and DistList has no ContainerClass
+   /// counterpart.
+   /// </summary>
+   public enum MessageClass : int
+   {
+      Appointment = 0,
+      Contact = 1,
+      DistList = 2,
+      Journal = 3,
+      None = 7,
+      Note = 4,
+      StickyNote = 5,
+      Task = 6,
+   }
+}
+namespace BraviVio {
+    using System;
+
+   /// <summary>
+   /// Values are combined bitwise; kMAPI_LOGIFF_SHARED keeps its name as declared.
+   /// </summary>
+   [Flags]
+   public enum SessionLogoffFlags : int
+   {
+      kMAPI_LOGIFF_SHARED = 1,
+      kMAPI_LOGOFF_UI = 2,
+   }
+}
+namespace BraviVio {
+    using System;
+
+   /// <summary>
+   /// Bit flags meant to be ORed together for the logon call; the numbers must stay as they are
+   /// because they are passed to the native API.
+   /// </summary>
+   [Flags]
+   public enum SessionLogonFlags : int
+   {
+      kMAPI_ALLOW_OTHERS = 8,
+      kMAPI_EXPLICIT_PROFILE = 16,
+      kMAPI_EXTENDED = 32,
+      kMAPI_FORCE_DOWNLOAD = 4096,
+      kMAPI_LOGON_UI = 1,
+      kMAPI_NEW_SESSION = 2,
+      kMAPI_NO_MAIL = 32768,
+      kMAPI_PASSWORD_UI = 131072,
+      kMAPI_SERVICE_UI_ALWAYS = 8192,
+      kMAPI_TIMEOUT_SHORT = 1048576,
+   }
+}
+namespace BraviVio {
+   public enum SpecialFolderType : int
+   {
+      DeletedItems = 4,
+      Draft = 3,
+      Inbox = 1,
+      None = 0,
+      Outbox = 2,
+   }
+}
+namespace BraviVio {
+   public enum StoreProviderTypes : int
+   {
+      Delegate = 3,
+      Exchange = 1,
+      LocalStore = 5,
+      PersistStore = 6,
+      PST = 0,
+      PublicFolder = 2,
+      Unknown = 7,
+      Xport = 4,
+   }
+}
