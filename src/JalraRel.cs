@@ -49,6 +49,33 @@ namespace BraviVio {
 }
 namespace BraviVio {
     using System;
+    using System.Runtime.InteropServices;
+
+   internal static partial class Module1 {
+      /// <summary>
+      /// Starts MAPI, then OLE; MAPIInit.Uninitialize stops them in the reverse order.
+      /// </summary>
+      internal static unsafe void abh(sbyte* userName, sbyte* regKey) {
+         Marshal.ThrowExceptionForHR(Module1.MAPIInitialize(null));
+         Marshal.ThrowExceptionForHR(Module1.OleInitialize(null));
+      }
+
+      internal static unsafe void ard(void* buffer) {
+         Marshal.FreeHGlobal((IntPtr)buffer);
+      }
+
+      /// <summary>
+      /// The item class named by a class string such as "IPM.Note.SMIME" under prefix "IPM": Note.
+      /// </summary>
+      internal static T ItemClass<T>(object className, string prefix, T none) where T : struct {
+         T itemClass;
+         string[] parts = ("" + className).Split('.');
+         return parts.Length > 1 && parts[0] == prefix && Enum.TryParse<T>(parts[1], out itemClass) ? itemClass : none;
+      }
+   }
+}
+namespace BraviVio {
+    using System;
     using System.IO;
     using System.Collections;
     using Microsoft.Win32;
@@ -105,6 +132,50 @@ namespace BraviVio {
          GC.SuppressFinalize(this);
       }
 
+      internal unsafe void ReleaseResources() {
+         Module1.UlRelease(this.pIMessageStore);
+         Module1.MAPIFreeBuffer(this.pEntryId);
+         this.pIMessageStore = null;
+         this.pEntryId = null;
+      }
+
+      /// <summary>
+      /// Every folder under the store's root, each before its sub-folders.
+      /// </summary>
+      public unsafe ArrayList GetFolders() {
+         void* root;
+         ArrayList folders = new ArrayList();
+         Marshal.ThrowExceptionForHR(Module1.OpenEntry(this.pIMessageStore, null, &root));
+         this.AddFolders(root, null, folders);
+         Module1.UlRelease(root);
+         return folders;
+      }
+
+      private unsafe void AddFolders(void* container, MAPIFolder parentFolder, ArrayList folders) {
+         IMAPITable* table;
+         object[][] rows;
+         Marshal.ThrowExceptionForHR(Module1.GetHierarchyTable(container, &table));
+         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(table, new uint[] { 0x0FFF0102, 0x3001001F, 0x36020003, 0x36030003, 0x3613001F }, out rows));
+         Module1.UlRelease(table);
+         foreach (object[] row in rows) {
+            void* opened;
+            MAPIFolder folder = new MAPIFolder();
+            folder._pEntryId = (_SBinary*)(IntPtr)row[0];
+            Marshal.ThrowExceptionForHR(Module1.OpenEntry(this.pIMessageStore, folder._pEntryId, &opened));
+            folder._pIMAPIFolder = (IMAPIFolder*)opened;
+            folder.OwnerStore = this;
+            folder.ParentFolder = parentFolder;
+            folder.FolderName = (string)row[1];
+            folder.FullFolderPath = parentFolder == null ? folder.FolderName : Path.Combine(parentFolder.FullFolderPath, folder.FolderName);
+            folder.ContentCount = (int)row[2];
+            folder.ContentUnreadCount = (uint)(int)row[3];
+            folder.m_DefaultItemType = Module1.ItemClass<ContainerClass>(row[4], "IPF", ContainerClass.None);
+            folder._isValidFolder = true;
+            folders.Add(folder);
+            this.AddFolders(opened, folder, folders);
+         }
+      }
+
       public string StoreName;
 
       public Session OwnerSession;
@@ -150,6 +221,14 @@ namespace BraviVio {
          this._storesList = null;
       }
 
+      public ArrayList MessageStores
+      {
+         get
+         {
+            return this._storesList;
+         }
+      }
+
       internal bool _debug;
 
       internal unsafe IMAPISession* m_lpMAPISession;
@@ -169,6 +248,45 @@ namespace BraviVio {
 
    public partial class AddressBook : IDisposable
    {
+      public unsafe AddressBook(Session session) {
+         IAddrBook* addrBook;
+         void* root;
+         this.OwnerSession = session;
+         this.thisMAPISessionP = session.m_lpMAPISession;
+         Marshal.ThrowExceptionForHR(Module1.OpenAddressBook(session.m_lpMAPISession, &addrBook));
+         this.thisAdrBookP = addrBook;
+         Marshal.ThrowExceptionForHR(Module1.OpenEntry(addrBook, null, &root));
+         this.thisRootContainerP = (IMAPIContainer*)root;
+      }
+
+      public unsafe ArrayList GetContainers() {
+         IMAPITable* table;
+         object[][] rows;
+         ArrayList containers = new ArrayList();
+         Marshal.ThrowExceptionForHR(Module1.GetHierarchyTable(this.thisRootContainerP, &table));
+         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(table, new uint[] { 0x0FFF0102, 0x3001001F, 0x36020003 }, out rows));
+         Module1.UlRelease(table);
+         foreach (object[] row in rows) {
+            void* opened;
+            AddressBookContainer container = new AddressBookContainer();
+            container.thisEntryIDP = (_SBinary*)(IntPtr)row[0];
+            Marshal.ThrowExceptionForHR(Module1.OpenEntry(this.thisAdrBookP, container.thisEntryIDP, &opened));
+            container.thisContainerP = (IMAPIContainer*)opened;
+            container.thisOwnerAdrBookP = this.thisAdrBookP;
+            container.Name = (string)row[1];
+            container.ContentCount = (uint)(int)row[2];
+            containers.Add(container);
+         }
+         return containers;
+      }
+
+      internal unsafe void ReleaseResources() {
+         Module1.UlRelease(this.thisRootContainerP);
+         Module1.UlRelease(this.thisAdrBookP);
+         this.thisRootContainerP = null;
+         this.thisAdrBookP = null;
+      }
+
       protected virtual void Dispose(bool isDisposing) {
          if (!isDisposing) {
             return;
@@ -225,6 +343,35 @@ namespace BraviVio {
          GC.SuppressFinalize(this);
       }
 
+      internal unsafe void ReleaseResources() {
+         Module1.UlRelease(this.thisContentsTableP);
+         Module1.UlRelease(this.thisContainerP);
+         Module1.MAPIFreeBuffer(this.thisEntryIDP);
+         this.thisContentsTableP = null;
+         this.thisContainerP = null;
+         this.thisEntryIDP = null;
+      }
+
+      internal unsafe ArrayList GetMailUsers() {
+         IMAPITable* table;
+         object[][] rows;
+         ArrayList mailUsers = new ArrayList();
+         if (this.thisContentsTableP == null) {
+            Marshal.ThrowExceptionForHR(Module1.GetContentsTable(this.thisContainerP, &table));
+            this.thisContentsTableP = table;
+         }
+         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(this.thisContentsTableP, new uint[] { 0x0FFF0102, 0x3001001F, 0x3002001F }, out rows));
+         foreach (object[] row in rows) {
+            void* opened;
+            _SBinary* entryId = (_SBinary*)(IntPtr)row[(int)ColumnIndex.kEntryId];
+            Marshal.ThrowExceptionForHR(Module1.OpenEntry(this.thisContainerP, entryId, &opened));
+            MailUser mailUser = new MailUser((IMailUser*)opened, entryId);
+            mailUser.DisplayName = (string)row[(int)ColumnIndex.kDisplayName];
+            mailUsers.Add(mailUser);
+         }
+         return mailUsers;
+      }
+
       public string Name;
 
       public uint ContentCount;
@@ -279,6 +426,13 @@ namespace BraviVio {
          GC.SuppressFinalize(this);
       }
 
+      internal unsafe void ReleaseResources() {
+         Module1.UlRelease(this._pIMailUser);
+         Module1.MAPIFreeBuffer(this._pEntryId);
+         this._pIMailUser = null;
+         this._pEntryId = null;
+      }
+
       public string DisplayName;
 
       internal unsafe IMailUser* _pIMailUser;
@@ -329,6 +483,42 @@ namespace BraviVio {
          GC.SuppressFinalize(this);
       }
 
+      internal unsafe void ReleaseResources() {
+         Module1.UlRelease(this._pContentsTable);
+         Module1.UlRelease(this._pIMAPIFolder);
+         Module1.MAPIFreeBuffer(this._pEntryId);
+         this._pContentsTable = null;
+         this._pIMAPIFolder = null;
+         this._pEntryId = null;
+      }
+
+      internal unsafe ArrayList GetMessages() {
+         IMAPITable* table;
+         object[][] rows;
+         ArrayList messages = new ArrayList();
+         if (this._pContentsTable == null) {
+            Marshal.ThrowExceptionForHR(Module1.GetContentsTable(this._pIMAPIFolder, &table));
+            this._pContentsTable = table;
+         }
+         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(this._pContentsTable, new uint[] { 0x0FFF0102, 0x0C1A001F, 0x00390040, 0x0037001F, 0x0E070003, 0x001A001F, 0x0E080003 }, out rows));
+         foreach (object[] row in rows) {
+            void* opened;
+            Message message = new Message();
+            message._pEntryId = (_SBinary*)(IntPtr)row[(int)ColumnIndex.kEntryIdIndx];
+            Marshal.ThrowExceptionForHR(Module1.OpenEntry(this._pIMAPIFolder, message._pEntryId, &opened));
+            message._pIMessage = (IMessage*)opened;
+            message._senderName = (string)row[(int)ColumnIndex.kSenderNameIndx];
+            message._sentOn = row[(int)ColumnIndex.kSentTimeIndx] == null ? "" : ((DateTime)row[(int)ColumnIndex.kSentTimeIndx]).ToString("r");
+            message._subject = (string)row[(int)ColumnIndex.kSubjectIndx];
+            message._read = row[(int)ColumnIndex.kMsgFlagsIndx] is int flags && (flags & 1) == 1;
+            message._messageClass = Module1.ItemClass<MessageClass>(row[(int)ColumnIndex.kMsgClassIndx], "IPM", MessageClass.None);
+            message._messageSize = Convert.ToUInt32(row[(int)ColumnIndex.kMsgSizeIndx]);
+            message.OwnerSession = this.OwnerStore.OwnerSession;
+            messages.Add(message);
+         }
+         return messages;
+      }
+
       public int ContentCount;
 
       public string FolderName;
@@ -370,6 +560,13 @@ namespace BraviVio {
       public void Dispose() {
          this.Dispose(true);
          GC.SuppressFinalize(this);
+      }
+
+      internal unsafe void ReleaseResources() {
+         Module1.UlRelease(this._pIMessage);
+         Module1.MAPIFreeBuffer(this._pEntryId);
+         this._pIMessage = null;
+         this._pEntryId = null;
       }
 
       internal unsafe IMessage* _pIMessage;
@@ -444,6 +641,7 @@ namespace BraviVio {
 namespace BraviVio {
     using System;
     using System.IO;
+    using System.Collections;
     using System.Runtime.InteropServices;
 
    public partial class PSTSession : Session, IDisposable
@@ -452,6 +650,51 @@ namespace BraviVio {
       /// Separate from the counter in Profile, so the two sequences are independent.
       /// </summary>
       private static int MaxSessionUID = 0;
+
+      /// <summary>
+      /// Opens the PST file in a temporary profile of its own and loads its stores; a failed MAPI call
+      /// throws.
+      /// </summary>
+      public unsafe PSTSession(string pstFilePath) : base(false) {
+         IProfAdmin* profAdmin;
+         IMsgServiceAdmin* serviceAdmin;
+         _MAPIUID* serviceUID;
+         IMAPISession* session;
+         IMAPITable* storesTable;
+         object[][] rows;
+         PSTSession.MaxSessionUID = PSTSession.MaxSessionUID + 1;
+         this.thisSessionUID = PSTSession.MaxSessionUID;
+         this.thisPSTFilePath = pstFilePath;
+         string profileName = "PSTSession" + this.thisSessionUID.ToString();
+         this.thisTempProfileNameA = (sbyte*)Marshal.StringToHGlobalAnsi(profileName).ToPointer();
+         this.thisTempProfileNameW = (char*)Marshal.StringToHGlobalUni(profileName).ToPointer();
+         Marshal.ThrowExceptionForHR(Module1.MAPIAdminProfiles(0, &profAdmin));
+         this.thisIProfAdminP = profAdmin;
+         Marshal.ThrowExceptionForHR(Module1.CreateProfile(profAdmin, this.thisTempProfileNameA));
+         Marshal.ThrowExceptionForHR(Module1.AdminServices(profAdmin, this.thisTempProfileNameA, &serviceAdmin));
+         this.thisIMsgServiceAdminP = serviceAdmin;
+         Marshal.ThrowExceptionForHR(Module1.CreateMsgService(serviceAdmin, "MSUPST MS", &serviceUID));
+         this.thisMSUIDP = serviceUID;
+         Marshal.ThrowExceptionForHR(Module1.ConfigureMsgService(serviceAdmin, serviceUID, 0x6700001F, pstFilePath));
+         Marshal.ThrowExceptionForHR(Module1.MAPILogonEx(0, this.thisTempProfileNameW, null, (uint)(SessionLogonFlags.kMAPI_EXTENDED | SessionLogonFlags.kMAPI_EXPLICIT_PROFILE | SessionLogonFlags.kMAPI_NEW_SESSION | SessionLogonFlags.kMAPI_NO_MAIL), &session));
+         this.m_lpMAPISession = session;
+         Marshal.ThrowExceptionForHR(Module1.GetMsgStoresTable(session, &storesTable));
+         this.m_lpMessageStoreTable = storesTable;
+         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(storesTable, new uint[] { 0x0FFF0102, 0x3001001F, 0x3400000B }, out rows));
+         this._storesList = new ArrayList();
+         foreach (object[] row in rows) {
+            IMsgStore* store;
+            MessageStore messageStore = new MessageStore();
+            messageStore.pEntryId = (_SBinary*)(IntPtr)row[0];
+            Marshal.ThrowExceptionForHR(Module1.OpenMsgStore(session, messageStore.pEntryId, &store));
+            messageStore.pIMessageStore = store;
+            messageStore.StoreName = (string)row[1];
+            messageStore._storeProvider = StoreProviderTypes.PST;
+            messageStore._isDefaultStore = true.Equals(row[2]);
+            messageStore.OwnerSession = this;
+            this._storesList.Add(messageStore);
+         }
+      }
 
       public string PSTFilePath
       {
@@ -557,6 +800,107 @@ namespace BraviVio {
 
    internal partial class OutlookAssetsExportAgent : IExportAgent
    {
+      public OutlookAssetsExportAgent(ExportSettings exportSettings) {
+         this._exportSettings = exportSettings;
+      }
+
+      /// <summary>
+      /// Writes each export item's mail, contacts and events under OutputFolderPath, one report line an
+      /// item written; a file that can't be written is logged and skipped.
+      /// </summary>
+      public virtual unsafe ExportResult DoExport(IProgressPresenter progressPresenter, IExportItemHandler exportItemHandler, ILogger logger, string fullConversionReportPath) {
+         ExportSettings settings = this._exportSettings;
+         ExportResult result = ExportResult.Completed;
+         int itemIndex = 0;
+         progressPresenter.Cancelable = this;
+         foreach (IExportItem exportItem in settings.ExportItems) {
+            IExportItemMAPIFolder folderItem = exportItem as IExportItemMAPIFolder;
+            this._totalItemsToExport = this._totalItemsToExport + (folderItem != null ? (uint)folderItem.Folder.ContentCount : ((IExportItemABContainer)exportItem).ABContainer.ContentCount);
+         }
+         this._extendedLogWriter = fullConversionReportPath != null ? new StreamWriter(fullConversionReportPath) : null;
+         foreach (IExportItem exportItem in settings.ExportItems) {
+            itemIndex = itemIndex + 1;
+            if (!this._canceled) {
+               progressPresenter.OverAllFoldersLabel = "Overall : Folders [ " + itemIndex.ToString() + " / " + settings.ExportItems.Count.ToString() + " ]";
+               exportItemHandler.NotifyStatusChanged(ExportStatus.Begin, exportItem);
+               MAPIFolder folder = exportItem is IExportItemMAPIFolder ? ((IExportItemMAPIFolder)exportItem).Folder : null;
+               AddressBookContainer container = exportItem is IExportItemABContainer ? ((IExportItemABContainer)exportItem).ABContainer : null;
+               string folderPath = Path.Combine(settings.OutputFolderPath, folder == null ? container.Name : settings.PreserveFolderHierarchy ? folder.FullFolderPath : folder.FolderName);
+               int contentCount = folder != null ? folder.ContentCount : (int)container.ContentCount;
+               int recordIndex = 0;
+               foreach (IDisposable record in folder != null ? folder.GetMessages() : container.GetMailUsers()) {
+                  if (!this._canceled) {
+                     string path;
+                     string text;
+                     bool append;
+                     object value;
+                     Message message = record as Message;
+                     MessageClass messageClass = message != null ? (MessageClass)message._messageClass : MessageClass.Contact;
+                     void* source = message != null ? (void*)message._pIMessage : ((MailUser)record)._pIMailUser;
+                     string name = message != null ? message._subject : ((MailUser)record).DisplayName;
+                     recordIndex = recordIndex + 1;
+                     if (messageClass == MessageClass.Contact || messageClass == MessageClass.DistList) {
+                        Module1.HrGetOneProp(source, 0x3003001F, out value);
+                        text = "BEGIN:VCARD\r\nVERSION:3.0\r\nFN" + (settings.ForceUnicodeInVCF ? ";CHARSET=UTF-8:" : ":") + name + (value != null ? "\r\nEMAIL:" + value : "") + "\r\nEND:VCARD\r\n";
+                        append = settings.MergeContacts;
+                        this._contactSuffix = this._contactSuffix + (append ? 0u : 1u);
+                        path = Path.Combine(folderPath, append ? "Contacts.vcf" : "Contact " + this._contactSuffix.ToString() + ".vcf");
+                     } else if (messageClass == MessageClass.Appointment) {
+                        this._refUID = this._refUID + 1;
+                        text = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:" + this._refUID.ToString() + "\r\nSUMMARY:" + name;
+                        Module1.HrGetOneProp(source, 0x00600040, out value);
+                        text = text + "\r\nDTSTART:" + ((DateTime)value).ToString("yyyyMMdd'T'HHmmss'Z'");
+                        Module1.HrGetOneProp(source, 0x00610040, out value);
+                        text = text + "\r\nDTEND:" + ((DateTime)value).ToString("yyyyMMdd'T'HHmmss'Z'") + "\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+                        append = settings.MergeCalendarEvents;
+                        this._calendarSuffix = this._calendarSuffix + (append ? 0u : 1u);
+                        path = Path.Combine(folderPath, append ? "Calendar.ics" : "Event " + this._calendarSuffix.ToString() + ".ics");
+                     } else {
+                        Module1.HrGetOneProp(source, 0x1000001F, out value);
+                        text = "From: " + message._senderName + "\r\nDate: " + message._sentOn + "\r\nSubject: " + name + "\r\n\r\n" + value + "\r\n";
+                        string readState = settings.ReadUnreadSeparated ? (message._read ? "(Read)" : "(Unread)") : "";
+                        append = MailFormatType.kExportFormatMBOX.Equals(settings.MailFormat);
+                        path = Path.Combine(folderPath, readState, "Message " + recordIndex.ToString() + ".eml");
+                        if (append) {
+                           int part = 1;
+                           string mboxPath = Path.Combine(folderPath, (folder.FolderName + " " + readState).Trim());
+                           text = "From - " + message._sentOn + "\r\n" + text.Replace("\nFrom ", "\n>From ") + "\r\n";
+                           path = mboxPath + ".mbox";
+                           while (settings.MaxMBOXSizeInMB > 0 && File.Exists(path) && new FileInfo(path).Length + System.Text.Encoding.UTF8.GetByteCount(text) > settings.MaxMBOXSizeInMB * 1048576L) {
+                              part = part + 1;
+                              path = mboxPath + " " + part.ToString() + ".mbox";
+                           }
+                        }
+                     }
+                     try {
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        if (append) {
+                           File.AppendAllText(path, text);
+                        } else {
+                           File.WriteAllText(path, text);
+                        }
+                        this._numberOfItemsExported = this._numberOfItemsExported + 1;
+                        progressPresenter.ProgressMessage = "Exported " + path;
+                        this.UpdateProgressPresenter(progressPresenter, recordIndex, contentCount);
+                        if (this._extendedLogWriter != null) {
+                           this._extendedLogWriter.WriteLine(name + " -> " + path);
+                        }
+                     } catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException) {
+                        logger.WriteLog(path + ": " + exception.Message);
+                        result = ExportResult.CompletedWithError;
+                     }
+                  }
+                  record.Dispose();
+               }
+            }
+            exportItemHandler.NotifyStatusChanged(this._canceled ? ExportStatus.Canceled : ExportStatus.Complete, exportItem);
+         }
+         if (this._extendedLogWriter != null) {
+            this._extendedLogWriter.Close();
+         }
+         return this._canceled ? ExportResult.Canceled : result;
+      }
+
       protected void UpdateProgressPresenter(IProgressPresenter progressPresenter, int currentFolderCount, int sourceContentCount) {
          // Label reads like "Overall : Items [ 12 / 40 ]", using the running exported count and
          // the precomputed total.
@@ -733,6 +1077,11 @@ namespace BraviVio {
    public interface IExportAgent : ICancelable, IDisposable
    {
       ExportResult DoExport(IProgressPresenter progressPresenter, IExportItemHandler exportItemHandler, ILogger logger, string fullConversionReportPath);
+   }
+}
+namespace BraviVio {
+   public interface IExportItem
+   {
    }
 }
 namespace BraviVio {
