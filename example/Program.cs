@@ -29,9 +29,7 @@ namespace BraviVio.Example {
    public static class Program {
       public const uint PR_DISPLAY_NAME = 0x3001001F, PR_SUBJECT = 0x0037001F, PR_SENDER_NAME = 0x0C1A001F, PR_CLIENT_SUBMIT_TIME = 0x00390040, PR_MESSAGE_FLAGS = 0x0E070003, PR_MESSAGE_CLASS = 0x001A001F, PR_BODY = 0x1000001F, PR_CONTAINER_CLASS = 0x3613001F, PR_EMAIL_ADDRESS = 0x3003001F, PR_DEFAULT_STORE = 0x3400000B, PR_START_DATE = 0x00600040, PR_END_DATE = 0x00610040;
 
-      /// <summary>
-      /// A MAPI object with the given properties, in pairs of tag and value.
-      /// </summary>
+      // A MAPI object with the given properties, in pairs of tag and value.
       public static MAPIObject Item(params object[] props) {
          MAPIObject item = new MAPIObject();
          for (int index = 0; index < props.Length; index = index + 2) {
@@ -44,10 +42,6 @@ namespace BraviVio.Example {
          return Program.Item(PR_MESSAGE_CLASS, "IPM.Note", PR_SUBJECT, subject, PR_SENDER_NAME, sender, PR_CLIENT_SUBMIT_TIME, new DateTime(2026, 12, 1, 9, 30, 0), PR_MESSAGE_FLAGS, flags, PR_BODY, body);
       }
 
-      /// <summary>
-      /// Puts a PST at path into the stand-in: an Inbox with a sub-folder, Contacts and a Calendar, and
-      /// an address-book container with two mail users.
-      /// </summary>
       public static MAPIObject AddSamplePST(string path) {
          MAPIObject inbox = Program.Item(PR_DISPLAY_NAME, "Inbox", PR_CONTAINER_CLASS, "IPF.Note");
          MAPIObject projects = Program.Item(PR_DISPLAY_NAME, "Projects", PR_CONTAINER_CLASS, "IPF.Note");
@@ -72,9 +66,6 @@ namespace BraviVio.Example {
          return store;
       }
 
-      /// <summary>
-      /// Every folder of every store of the session, then every container of the address book.
-      /// </summary>
       public static List<IExportItem> ExportItems(PSTSession session, AddressBook addressBook) {
          List<IExportItem> items = new List<IExportItem>();
          foreach (MessageStore store in session.MessageStores) {
@@ -108,14 +99,18 @@ namespace BraviVio.Example {
          IExportAgent agent = new MailExportAgentFactory().GetMailExportAgent(settings);
          Console.WriteLine(agent.DoExport(reporter, reporter, reporter, Path.Combine(args[0], "report.txt")));
          agent.Dispose();
-         foreach (IExportItem item in settings.ExportItems) {
+         Program.Close(settings.ExportItems, addressBook, session);
+         MAPIInit.Uninitialize();
+         return 0;
+      }
+
+      public static void Close(ICollection<IExportItem> items, AddressBook addressBook, PSTSession session) {
+         foreach (IExportItem item in items) {
             ((IDisposable)(item is FolderItem ? ((FolderItem)item).Folder : ((ContainerItem)item).ABContainer)).Dispose();
          }
          addressBook.Dispose();
          session.ReleaseStores();
          session.Dispose();
-         MAPIInit.Uninitialize();
-         return 0;
       }
    }
 }

@@ -139,9 +139,6 @@ namespace BraviVio {
          this.pEntryId = null;
       }
 
-      /// <summary>
-      /// Every folder under the store's root, each before its sub-folders.
-      /// </summary>
       public unsafe ArrayList GetFolders() {
          void* root;
          ArrayList folders = new ArrayList();
@@ -651,10 +648,6 @@ namespace BraviVio {
       /// </summary>
       private static int MaxSessionUID = 0;
 
-      /// <summary>
-      /// Opens the PST file in a temporary profile of its own and loads its stores; a failed MAPI call
-      /// throws.
-      /// </summary>
       public unsafe PSTSession(string pstFilePath) : base(false) {
          IProfAdmin* profAdmin;
          IMsgServiceAdmin* serviceAdmin;
@@ -804,18 +797,13 @@ namespace BraviVio {
          this._exportSettings = exportSettings;
       }
 
-      /// <summary>
-      /// Writes each export item's mail, contacts and events under OutputFolderPath, one report line an
-      /// item written; a file that can't be written is logged and skipped.
-      /// </summary>
       public virtual unsafe ExportResult DoExport(IProgressPresenter progressPresenter, IExportItemHandler exportItemHandler, ILogger logger, string fullConversionReportPath) {
          ExportSettings settings = this._exportSettings;
          ExportResult result = ExportResult.Completed;
          int itemIndex = 0;
          progressPresenter.Cancelable = this;
          foreach (IExportItem exportItem in settings.ExportItems) {
-            IExportItemMAPIFolder folderItem = exportItem as IExportItemMAPIFolder;
-            this._totalItemsToExport = this._totalItemsToExport + (folderItem != null ? (uint)folderItem.Folder.ContentCount : ((IExportItemABContainer)exportItem).ABContainer.ContentCount);
+            this._totalItemsToExport = this._totalItemsToExport + (exportItem is IExportItemMAPIFolder folderItem ? (uint)folderItem.Folder.ContentCount : ((IExportItemABContainer)exportItem).ABContainer.ContentCount);
          }
          this._extendedLogWriter = fullConversionReportPath != null ? new StreamWriter(fullConversionReportPath) : null;
          foreach (IExportItem exportItem in settings.ExportItems) {
@@ -823,8 +811,8 @@ namespace BraviVio {
             if (!this._canceled) {
                progressPresenter.OverAllFoldersLabel = "Overall : Folders [ " + itemIndex.ToString() + " / " + settings.ExportItems.Count.ToString() + " ]";
                exportItemHandler.NotifyStatusChanged(ExportStatus.Begin, exportItem);
-               MAPIFolder folder = exportItem is IExportItemMAPIFolder ? ((IExportItemMAPIFolder)exportItem).Folder : null;
-               AddressBookContainer container = exportItem is IExportItemABContainer ? ((IExportItemABContainer)exportItem).ABContainer : null;
+               MAPIFolder folder = exportItem is IExportItemMAPIFolder folderItem ? folderItem.Folder : null;
+               AddressBookContainer container = folder == null ? ((IExportItemABContainer)exportItem).ABContainer : null;
                string folderPath = Path.Combine(settings.OutputFolderPath, folder == null ? container.Name : settings.PreserveFolderHierarchy ? folder.FullFolderPath : folder.FolderName);
                int contentCount = folder != null ? folder.ContentCount : (int)container.ContentCount;
                int recordIndex = 0;
