@@ -19,7 +19,7 @@ namespace BraviVio {
          regKeyA = (sbyte*)regKeyPtr.ToPointer();
          // If this call throws, the two HGlobal buffers above are not freed, since there is no
          // try/finally around it.
-         Module1.abh(userNameA, regKeyA);
+         Module1.Initialize(userNameA, regKeyA);
          Marshal.FreeHGlobal(userNamePtr);
          Marshal.FreeHGlobal(regKeyPtr);
       }
@@ -55,12 +55,12 @@ namespace BraviVio {
       /// <summary>
       /// Starts MAPI, then OLE; MAPIInit.Uninitialize stops them in the reverse order.
       /// </summary>
-      internal static unsafe void abh(sbyte* userName, sbyte* regKey) {
+      internal static unsafe void Initialize(sbyte* userName, sbyte* regKey) {
          Marshal.ThrowExceptionForHR(Module1.MAPIInitialize(null));
          Marshal.ThrowExceptionForHR(Module1.OleInitialize(null));
       }
 
-      internal static unsafe void ard(void* buffer) {
+      internal static unsafe void FreeHGlobal(void* buffer) {
          Marshal.FreeHGlobal((IntPtr)buffer);
       }
 
@@ -406,8 +406,8 @@ namespace BraviVio {
       /// <summary>
       /// Takes over both pointers; ReleaseResources is then responsible for them.
       /// </summary>
-      internal unsafe MailUser(IMailUser* pMessage, _SBinary* pEntryId) {
-         this._pIMailUser = pMessage;
+      internal unsafe MailUser(IMailUser* pMailUser, _SBinary* pEntryId) {
+         this._pIMailUser = pMailUser;
          this._pEntryId = pEntryId;
       }
 
@@ -703,11 +703,11 @@ namespace BraviVio {
       /// </summary>
       private unsafe void DeAllocate_temp_Resources() {
          if (this.thisTempProfileNameA != null) {
-            Module1.ard(this.thisTempProfileNameA);
+            Module1.FreeHGlobal(this.thisTempProfileNameA);
             this.thisTempProfileNameA = null;
          }
          if (this.thisTempProfileNameW != null) {
-            Module1.ard(this.thisTempProfileNameW);
+            Module1.FreeHGlobal(this.thisTempProfileNameW);
             this.thisTempProfileNameW = null;
          }
       }
