@@ -8,18 +8,14 @@ namespace BraviVio {
       public uint ulFlags;
 
       public unsafe static void Initialize(string userName, string regKey) {
-         sbyte* userNameA, regKeyA;
-         System.IntPtr regKeyPtr;
          // Both strings are copied to unmanaged ANSI buffers because the native call takes narrow
          // char pointers; the buffers are freed only after the call returns, so they must stay
          // alive for its whole duration.
-         System.IntPtr userNamePtr = Marshal.StringToHGlobalAnsi(userName);
-         userNameA = (sbyte*)userNamePtr.ToPointer();
-         regKeyPtr = Marshal.StringToHGlobalAnsi(regKey);
-         regKeyA = (sbyte*)regKeyPtr.ToPointer();
+         IntPtr userNamePtr = Marshal.StringToHGlobalAnsi(userName);
+         IntPtr regKeyPtr = Marshal.StringToHGlobalAnsi(regKey);
          // If this call throws, the two HGlobal buffers above are not freed, since there is no
          // try/finally around it.
-         Module1.Initialize(userNameA, regKeyA);
+         Module1.Initialize((sbyte*)userNamePtr.ToPointer(), (sbyte*)regKeyPtr.ToPointer());
          Marshal.FreeHGlobal(userNamePtr);
          Marshal.FreeHGlobal(regKeyPtr);
       }
@@ -896,8 +892,8 @@ namespace BraviVio {
          // Percentages are computed in double, so a zero sourceContentCount or _totalItemsToExport
          // yields NaN or infinity rather than an exception. Example: 5 of 20 items in the folder
          // gives 25.
-         progressPresenter.CurrentProgressValue = (double)currentFolderCount / (double)sourceContentCount * 100d;
-         progressPresenter.OverAllProgressValue = (double)this._numberOfItemsExported / (double)this._totalItemsToExport * 100d;
+         progressPresenter.CurrentProgressValue = (double)currentFolderCount / sourceContentCount * 100d;
+         progressPresenter.OverAllProgressValue = (double)this._numberOfItemsExported / this._totalItemsToExport * 100d;
       }
 
       /// <summary>
