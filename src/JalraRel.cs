@@ -15,7 +15,7 @@ namespace BraviVio {
          IntPtr regKeyPtr = Marshal.StringToHGlobalAnsi(regKey);
          // If this call throws, the two HGlobal buffers above are not freed, since there is no
          // try/finally around it.
-         Module1.Initialize((sbyte*)userNamePtr.ToPointer(), (sbyte*)regKeyPtr.ToPointer());
+         NativeMethods.Initialize((sbyte*)userNamePtr.ToPointer(), (sbyte*)regKeyPtr.ToPointer());
          Marshal.FreeHGlobal(userNamePtr);
          Marshal.FreeHGlobal(regKeyPtr);
       }
@@ -24,8 +24,8 @@ namespace BraviVio {
       /// OLE is shut down before MAPI here; keep this order paired with whatever Initialize set up.
       /// </summary>
       public static void Uninitialize() {
-         Module1.OleUninitialize();
-         Module1.MAPIUninitialize();
+         NativeMethods.OleUninitialize();
+         NativeMethods.MAPIUninitialize();
       }
 
       /// <summary>
@@ -47,13 +47,13 @@ namespace BraviVio {
     using System;
     using System.Runtime.InteropServices;
 
-   internal static partial class Module1 {
+   internal static partial class NativeMethods {
       /// <summary>
       /// Starts MAPI, then OLE; MAPIInit.Uninitialize stops them in the reverse order.
       /// </summary>
       internal static unsafe void Initialize(sbyte* userName, sbyte* regKey) {
-         Marshal.ThrowExceptionForHR(Module1.MAPIInitialize(null));
-         Marshal.ThrowExceptionForHR(Module1.OleInitialize(null));
+         Marshal.ThrowExceptionForHR(NativeMethods.MAPIInitialize(null));
+         Marshal.ThrowExceptionForHR(NativeMethods.OleInitialize(null));
       }
 
       internal static unsafe void FreeHGlobal(void* buffer) {
@@ -129,8 +129,8 @@ namespace BraviVio {
       }
 
       internal unsafe void ReleaseResources() {
-         Module1.UlRelease(this.pIMessageStore);
-         Module1.MAPIFreeBuffer(this.pEntryId);
+         NativeMethods.UlRelease(this.pIMessageStore);
+         NativeMethods.MAPIFreeBuffer(this.pEntryId);
          this.pIMessageStore = null;
          this.pEntryId = null;
       }
@@ -138,23 +138,23 @@ namespace BraviVio {
       public unsafe ArrayList GetFolders() {
          void* root;
          ArrayList folders = new ArrayList();
-         Marshal.ThrowExceptionForHR(Module1.OpenEntry(this.pIMessageStore, null, &root));
+         Marshal.ThrowExceptionForHR(NativeMethods.OpenEntry(this.pIMessageStore, null, &root));
          this.AddFolders(root, null, folders);
-         Module1.UlRelease(root);
+         NativeMethods.UlRelease(root);
          return folders;
       }
 
       private unsafe void AddFolders(void* container, MAPIFolder parentFolder, ArrayList folders) {
          IMAPITable* table;
          object[][] rows;
-         Marshal.ThrowExceptionForHR(Module1.GetHierarchyTable(container, &table));
-         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(table, new uint[] { 0x0FFF0102, 0x3001001F, 0x36020003, 0x36030003, 0x3613001F }, out rows));
-         Module1.UlRelease(table);
+         Marshal.ThrowExceptionForHR(NativeMethods.GetHierarchyTable(container, &table));
+         Marshal.ThrowExceptionForHR(NativeMethods.HrQueryAllRows(table, new uint[] { 0x0FFF0102, 0x3001001F, 0x36020003, 0x36030003, 0x3613001F }, out rows));
+         NativeMethods.UlRelease(table);
          foreach (object[] row in rows) {
             void* opened;
             MAPIFolder folder = new MAPIFolder();
             folder._pEntryId = (_SBinary*)(IntPtr)row[0];
-            Marshal.ThrowExceptionForHR(Module1.OpenEntry(this.pIMessageStore, folder._pEntryId, &opened));
+            Marshal.ThrowExceptionForHR(NativeMethods.OpenEntry(this.pIMessageStore, folder._pEntryId, &opened));
             folder._pIMAPIFolder = (IMAPIFolder*)opened;
             folder.OwnerStore = this;
             folder.ParentFolder = parentFolder;
@@ -162,7 +162,7 @@ namespace BraviVio {
             folder.FullFolderPath = parentFolder == null ? folder.FolderName : Path.Combine(parentFolder.FullFolderPath, folder.FolderName);
             folder.ContentCount = (int)row[2];
             folder.ContentUnreadCount = (uint)(int)row[3];
-            folder.m_DefaultItemType = Module1.ItemClass<ContainerClass>(row[4], "IPF", ContainerClass.None);
+            folder.m_DefaultItemType = NativeMethods.ItemClass<ContainerClass>(row[4], "IPF", ContainerClass.None);
             folder._isValidFolder = true;
             folders.Add(folder);
             this.AddFolders(opened, folder, folders);
@@ -246,9 +246,9 @@ namespace BraviVio {
          void* root;
          this.OwnerSession = session;
          this.thisMAPISessionP = session.m_lpMAPISession;
-         Marshal.ThrowExceptionForHR(Module1.OpenAddressBook(session.m_lpMAPISession, &addrBook));
+         Marshal.ThrowExceptionForHR(NativeMethods.OpenAddressBook(session.m_lpMAPISession, &addrBook));
          this.thisAdrBookP = addrBook;
-         Marshal.ThrowExceptionForHR(Module1.OpenEntry(addrBook, null, &root));
+         Marshal.ThrowExceptionForHR(NativeMethods.OpenEntry(addrBook, null, &root));
          this.thisRootContainerP = (IMAPIContainer*)root;
       }
 
@@ -256,14 +256,14 @@ namespace BraviVio {
          IMAPITable* table;
          object[][] rows;
          ArrayList containers = new ArrayList();
-         Marshal.ThrowExceptionForHR(Module1.GetHierarchyTable(this.thisRootContainerP, &table));
-         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(table, new uint[] { 0x0FFF0102, 0x3001001F, 0x36020003 }, out rows));
-         Module1.UlRelease(table);
+         Marshal.ThrowExceptionForHR(NativeMethods.GetHierarchyTable(this.thisRootContainerP, &table));
+         Marshal.ThrowExceptionForHR(NativeMethods.HrQueryAllRows(table, new uint[] { 0x0FFF0102, 0x3001001F, 0x36020003 }, out rows));
+         NativeMethods.UlRelease(table);
          foreach (object[] row in rows) {
             void* opened;
             AddressBookContainer container = new AddressBookContainer();
             container.thisEntryIDP = (_SBinary*)(IntPtr)row[0];
-            Marshal.ThrowExceptionForHR(Module1.OpenEntry(this.thisAdrBookP, container.thisEntryIDP, &opened));
+            Marshal.ThrowExceptionForHR(NativeMethods.OpenEntry(this.thisAdrBookP, container.thisEntryIDP, &opened));
             container.thisContainerP = (IMAPIContainer*)opened;
             container.thisOwnerAdrBookP = this.thisAdrBookP;
             container.Name = (string)row[1];
@@ -274,8 +274,8 @@ namespace BraviVio {
       }
 
       internal unsafe void ReleaseResources() {
-         Module1.UlRelease(this.thisRootContainerP);
-         Module1.UlRelease(this.thisAdrBookP);
+         NativeMethods.UlRelease(this.thisRootContainerP);
+         NativeMethods.UlRelease(this.thisAdrBookP);
          this.thisRootContainerP = null;
          this.thisAdrBookP = null;
       }
@@ -337,9 +337,9 @@ namespace BraviVio {
       }
 
       internal unsafe void ReleaseResources() {
-         Module1.UlRelease(this.thisContentsTableP);
-         Module1.UlRelease(this.thisContainerP);
-         Module1.MAPIFreeBuffer(this.thisEntryIDP);
+         NativeMethods.UlRelease(this.thisContentsTableP);
+         NativeMethods.UlRelease(this.thisContainerP);
+         NativeMethods.MAPIFreeBuffer(this.thisEntryIDP);
          this.thisContentsTableP = null;
          this.thisContainerP = null;
          this.thisEntryIDP = null;
@@ -350,14 +350,14 @@ namespace BraviVio {
          object[][] rows;
          ArrayList mailUsers = new ArrayList();
          if (this.thisContentsTableP == null) {
-            Marshal.ThrowExceptionForHR(Module1.GetContentsTable(this.thisContainerP, &table));
+            Marshal.ThrowExceptionForHR(NativeMethods.GetContentsTable(this.thisContainerP, &table));
             this.thisContentsTableP = table;
          }
-         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(this.thisContentsTableP, new uint[] { 0x0FFF0102, 0x3001001F, 0x3002001F }, out rows));
+         Marshal.ThrowExceptionForHR(NativeMethods.HrQueryAllRows(this.thisContentsTableP, new uint[] { 0x0FFF0102, 0x3001001F, 0x3002001F }, out rows));
          foreach (object[] row in rows) {
             void* opened;
             _SBinary* entryId = (_SBinary*)(IntPtr)row[(int)ColumnIndex.kEntryId];
-            Marshal.ThrowExceptionForHR(Module1.OpenEntry(this.thisContainerP, entryId, &opened));
+            Marshal.ThrowExceptionForHR(NativeMethods.OpenEntry(this.thisContainerP, entryId, &opened));
             MailUser mailUser = new MailUser((IMailUser*)opened, entryId);
             mailUser.DisplayName = (string)row[(int)ColumnIndex.kDisplayName];
             mailUsers.Add(mailUser);
@@ -420,8 +420,8 @@ namespace BraviVio {
       }
 
       internal unsafe void ReleaseResources() {
-         Module1.UlRelease(this._pIMailUser);
-         Module1.MAPIFreeBuffer(this._pEntryId);
+         NativeMethods.UlRelease(this._pIMailUser);
+         NativeMethods.MAPIFreeBuffer(this._pEntryId);
          this._pIMailUser = null;
          this._pEntryId = null;
       }
@@ -477,9 +477,9 @@ namespace BraviVio {
       }
 
       internal unsafe void ReleaseResources() {
-         Module1.UlRelease(this._pContentsTable);
-         Module1.UlRelease(this._pIMAPIFolder);
-         Module1.MAPIFreeBuffer(this._pEntryId);
+         NativeMethods.UlRelease(this._pContentsTable);
+         NativeMethods.UlRelease(this._pIMAPIFolder);
+         NativeMethods.MAPIFreeBuffer(this._pEntryId);
          this._pContentsTable = null;
          this._pIMAPIFolder = null;
          this._pEntryId = null;
@@ -490,21 +490,21 @@ namespace BraviVio {
          object[][] rows;
          ArrayList messages = new ArrayList();
          if (this._pContentsTable == null) {
-            Marshal.ThrowExceptionForHR(Module1.GetContentsTable(this._pIMAPIFolder, &table));
+            Marshal.ThrowExceptionForHR(NativeMethods.GetContentsTable(this._pIMAPIFolder, &table));
             this._pContentsTable = table;
          }
-         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(this._pContentsTable, new uint[] { 0x0FFF0102, 0x0C1A001F, 0x00390040, 0x0037001F, 0x0E070003, 0x001A001F, 0x0E080003 }, out rows));
+         Marshal.ThrowExceptionForHR(NativeMethods.HrQueryAllRows(this._pContentsTable, new uint[] { 0x0FFF0102, 0x0C1A001F, 0x00390040, 0x0037001F, 0x0E070003, 0x001A001F, 0x0E080003 }, out rows));
          foreach (object[] row in rows) {
             void* opened;
             Message message = new Message();
             message._pEntryId = (_SBinary*)(IntPtr)row[(int)ColumnIndex.kEntryIdIndx];
-            Marshal.ThrowExceptionForHR(Module1.OpenEntry(this._pIMAPIFolder, message._pEntryId, &opened));
+            Marshal.ThrowExceptionForHR(NativeMethods.OpenEntry(this._pIMAPIFolder, message._pEntryId, &opened));
             message._pIMessage = (IMessage*)opened;
             message._senderName = (string)row[(int)ColumnIndex.kSenderNameIndx];
             message._sentOn = row[(int)ColumnIndex.kSentTimeIndx] == null ? "" : ((DateTime)row[(int)ColumnIndex.kSentTimeIndx]).ToString("r");
             message._subject = (string)row[(int)ColumnIndex.kSubjectIndx];
             message._read = row[(int)ColumnIndex.kMsgFlagsIndx] is int flags && (flags & 1) == 1;
-            message._messageClass = Module1.ItemClass<MessageClass>(row[(int)ColumnIndex.kMsgClassIndx], "IPM", MessageClass.None);
+            message._messageClass = NativeMethods.ItemClass<MessageClass>(row[(int)ColumnIndex.kMsgClassIndx], "IPM", MessageClass.None);
             message._messageSize = Convert.ToUInt32(row[(int)ColumnIndex.kMsgSizeIndx]);
             message.OwnerSession = this.OwnerStore.OwnerSession;
             messages.Add(message);
@@ -556,8 +556,8 @@ namespace BraviVio {
       }
 
       internal unsafe void ReleaseResources() {
-         Module1.UlRelease(this._pIMessage);
-         Module1.MAPIFreeBuffer(this._pEntryId);
+         NativeMethods.UlRelease(this._pIMessage);
+         NativeMethods.MAPIFreeBuffer(this._pEntryId);
          this._pIMessage = null;
          this._pEntryId = null;
       }
@@ -657,25 +657,25 @@ namespace BraviVio {
          string profileName = "PSTSession" + this.thisSessionUID.ToString();
          this.thisTempProfileNameA = (sbyte*)Marshal.StringToHGlobalAnsi(profileName).ToPointer();
          this.thisTempProfileNameW = (char*)Marshal.StringToHGlobalUni(profileName).ToPointer();
-         Marshal.ThrowExceptionForHR(Module1.MAPIAdminProfiles(0, &profAdmin));
+         Marshal.ThrowExceptionForHR(NativeMethods.MAPIAdminProfiles(0, &profAdmin));
          this.thisIProfAdminP = profAdmin;
-         Marshal.ThrowExceptionForHR(Module1.CreateProfile(profAdmin, this.thisTempProfileNameA));
-         Marshal.ThrowExceptionForHR(Module1.AdminServices(profAdmin, this.thisTempProfileNameA, &serviceAdmin));
+         Marshal.ThrowExceptionForHR(NativeMethods.CreateProfile(profAdmin, this.thisTempProfileNameA));
+         Marshal.ThrowExceptionForHR(NativeMethods.AdminServices(profAdmin, this.thisTempProfileNameA, &serviceAdmin));
          this.thisIMsgServiceAdminP = serviceAdmin;
-         Marshal.ThrowExceptionForHR(Module1.CreateMsgService(serviceAdmin, "MSUPST MS", &serviceUID));
+         Marshal.ThrowExceptionForHR(NativeMethods.CreateMsgService(serviceAdmin, "MSUPST MS", &serviceUID));
          this.thisMSUIDP = serviceUID;
-         Marshal.ThrowExceptionForHR(Module1.ConfigureMsgService(serviceAdmin, serviceUID, 0x6700001F, pstFilePath));
-         Marshal.ThrowExceptionForHR(Module1.MAPILogonEx(0, this.thisTempProfileNameW, null, (uint)(SessionLogonFlags.kMAPI_EXTENDED | SessionLogonFlags.kMAPI_EXPLICIT_PROFILE | SessionLogonFlags.kMAPI_NEW_SESSION | SessionLogonFlags.kMAPI_NO_MAIL), &session));
+         Marshal.ThrowExceptionForHR(NativeMethods.ConfigureMsgService(serviceAdmin, serviceUID, 0x6700001F, pstFilePath));
+         Marshal.ThrowExceptionForHR(NativeMethods.MAPILogonEx(0, this.thisTempProfileNameW, null, (uint)(SessionLogonFlags.kMAPI_EXTENDED | SessionLogonFlags.kMAPI_EXPLICIT_PROFILE | SessionLogonFlags.kMAPI_NEW_SESSION | SessionLogonFlags.kMAPI_NO_MAIL), &session));
          this.m_lpMAPISession = session;
-         Marshal.ThrowExceptionForHR(Module1.GetMsgStoresTable(session, &storesTable));
+         Marshal.ThrowExceptionForHR(NativeMethods.GetMsgStoresTable(session, &storesTable));
          this.m_lpMessageStoreTable = storesTable;
-         Marshal.ThrowExceptionForHR(Module1.HrQueryAllRows(storesTable, new uint[] { 0x0FFF0102, 0x3001001F, 0x3400000B }, out rows));
+         Marshal.ThrowExceptionForHR(NativeMethods.HrQueryAllRows(storesTable, new uint[] { 0x0FFF0102, 0x3001001F, 0x3400000B }, out rows));
          this._storesList = new ArrayList();
          foreach (object[] row in rows) {
             IMsgStore* store;
             MessageStore messageStore = new MessageStore();
             messageStore.pEntryId = (_SBinary*)(IntPtr)row[0];
-            Marshal.ThrowExceptionForHR(Module1.OpenMsgStore(session, messageStore.pEntryId, &store));
+            Marshal.ThrowExceptionForHR(NativeMethods.OpenMsgStore(session, messageStore.pEntryId, &store));
             messageStore.pIMessageStore = store;
             messageStore.StoreName = (string)row[1];
             messageStore._storeProvider = StoreProviderTypes.PST;
@@ -699,11 +699,11 @@ namespace BraviVio {
       /// </summary>
       private unsafe void DeAllocate_temp_Resources() {
          if (this.thisTempProfileNameA != null) {
-            Module1.FreeHGlobal(this.thisTempProfileNameA);
+            NativeMethods.FreeHGlobal(this.thisTempProfileNameA);
             this.thisTempProfileNameA = null;
          }
          if (this.thisTempProfileNameW != null) {
-            Module1.FreeHGlobal(this.thisTempProfileNameW);
+            NativeMethods.FreeHGlobal(this.thisTempProfileNameW);
             this.thisTempProfileNameW = null;
          }
       }
@@ -824,7 +824,7 @@ namespace BraviVio {
                      string name = message != null ? message._subject : ((MailUser)record).DisplayName;
                      recordIndex = recordIndex + 1;
                      if (messageClass == MessageClass.Contact || messageClass == MessageClass.DistList) {
-                        Module1.HrGetOneProp(source, 0x3003001F, out value);
+                        NativeMethods.HrGetOneProp(source, 0x3003001F, out value);
                         text = "BEGIN:VCARD\r\nVERSION:3.0\r\nFN" + (settings.ForceUnicodeInVCF ? ";CHARSET=UTF-8:" : ":") + name + (value != null ? "\r\nEMAIL:" + value : "") + "\r\nEND:VCARD\r\n";
                         append = settings.MergeContacts;
                         this._contactSuffix = this._contactSuffix + (append ? 0u : 1u);
@@ -832,15 +832,15 @@ namespace BraviVio {
                      } else if (messageClass == MessageClass.Appointment) {
                         this._refUID = this._refUID + 1;
                         text = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nUID:" + this._refUID.ToString() + "\r\nSUMMARY:" + name;
-                        Module1.HrGetOneProp(source, 0x00600040, out value);
+                        NativeMethods.HrGetOneProp(source, 0x00600040, out value);
                         text = text + "\r\nDTSTART:" + ((DateTime)value).ToString("yyyyMMdd'T'HHmmss'Z'");
-                        Module1.HrGetOneProp(source, 0x00610040, out value);
+                        NativeMethods.HrGetOneProp(source, 0x00610040, out value);
                         text = text + "\r\nDTEND:" + ((DateTime)value).ToString("yyyyMMdd'T'HHmmss'Z'") + "\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
                         append = settings.MergeCalendarEvents;
                         this._calendarSuffix = this._calendarSuffix + (append ? 0u : 1u);
                         path = Path.Combine(folderPath, append ? "Calendar.ics" : "Event " + this._calendarSuffix.ToString() + ".ics");
                      } else {
-                        Module1.HrGetOneProp(source, 0x1000001F, out value);
+                        NativeMethods.HrGetOneProp(source, 0x1000001F, out value);
                         text = "From: " + message._senderName + "\r\nDate: " + message._sentOn + "\r\nSubject: " + name + "\r\n\r\n" + value + "\r\n";
                         string readState = settings.ReadUnreadSeparated ? (message._read ? "(Read)" : "(Unread)") : "";
                         append = MailFormatType.kExportFormatMBOX.Equals(settings.MailFormat);

@@ -34,7 +34,7 @@ namespace BraviVio {
       public static ArrayList OpenHandles = new ArrayList();
    }
 
-   internal static unsafe partial class Module1 {
+   internal static unsafe partial class NativeMethods {
       private const int MAPI_E_NOT_INITIALIZED = unchecked((int)0x80040605);
 
       private static bool initialized;
@@ -54,7 +54,7 @@ namespace BraviVio {
       private static object Prop(MAPIObject item, uint propTag) {
          int unread = 0;
          if (propTag == 0x0FFF0102) {
-            return (IntPtr)Module1.Handle(item);
+            return (IntPtr)NativeMethods.Handle(item);
          }
          if (propTag == 0x36020003) {
             return item.Contents.Count;
@@ -71,12 +71,12 @@ namespace BraviVio {
       }
 
       internal static int MAPIInitialize(void* init) {
-         Module1.initialized = true;
+         NativeMethods.initialized = true;
          return 0;
       }
 
       internal static void MAPIUninitialize() {
-         Module1.initialized = false;
+         NativeMethods.initialized = false;
       }
 
       internal static int OleInitialize(void* reserved) {
@@ -95,99 +95,99 @@ namespace BraviVio {
       }
 
       internal static void MAPIFreeBuffer(void* buffer) {
-         Module1.UlRelease(buffer);
+         NativeMethods.UlRelease(buffer);
       }
 
       internal static int MAPIAdminProfiles(uint flags, IProfAdmin** profAdmin) {
-         if (!Module1.initialized) {
+         if (!NativeMethods.initialized) {
             return MAPI_E_NOT_INITIALIZED;
          }
-         *profAdmin = (IProfAdmin*)Module1.Handle(Module1.profiles);
+         *profAdmin = (IProfAdmin*)NativeMethods.Handle(NativeMethods.profiles);
          return 0;
       }
 
       internal static int CreateProfile(IProfAdmin* profAdmin, sbyte* profileName) {
-         ((Hashtable)Module1.Target(profAdmin))[new string(profileName)] = new MAPIObject();
+         ((Hashtable)NativeMethods.Target(profAdmin))[new string(profileName)] = new MAPIObject();
          return 0;
       }
 
       internal static int AdminServices(IProfAdmin* profAdmin, sbyte* profileName, IMsgServiceAdmin** serviceAdmin) {
-         *serviceAdmin = (IMsgServiceAdmin*)Module1.Handle(((Hashtable)Module1.Target(profAdmin))[new string(profileName)]);
+         *serviceAdmin = (IMsgServiceAdmin*)NativeMethods.Handle(((Hashtable)NativeMethods.Target(profAdmin))[new string(profileName)]);
          return 0;
       }
 
       internal static int CreateMsgService(IMsgServiceAdmin* serviceAdmin, string serviceName, _MAPIUID** serviceUID) {
          MAPIObject service = new MAPIObject();
-         ((MAPIObject)Module1.Target(serviceAdmin)).Contents.Add(service);
-         *serviceUID = (_MAPIUID*)Module1.Handle(service);
+         ((MAPIObject)NativeMethods.Target(serviceAdmin)).Contents.Add(service);
+         *serviceUID = (_MAPIUID*)NativeMethods.Handle(service);
          return 0;
       }
 
       internal static int ConfigureMsgService(IMsgServiceAdmin* serviceAdmin, _MAPIUID* serviceUID, uint propTag, object value) {
-         ((MAPIObject)Module1.Target(serviceUID)).Props[propTag] = value;
+         ((MAPIObject)NativeMethods.Target(serviceUID)).Props[propTag] = value;
          return 0;
       }
 
       internal static int MAPILogonEx(uint uiParam, char* profileName, char* password, uint flags, IMAPISession** session) {
          MAPIObject stores = new MAPIObject();
-         if (!Module1.initialized) {
+         if (!NativeMethods.initialized) {
             return MAPI_E_NOT_INITIALIZED;
          }
-         foreach (MAPIObject service in ((MAPIObject)Module1.profiles[new string(profileName)]).Contents) {
+         foreach (MAPIObject service in ((MAPIObject)NativeMethods.profiles[new string(profileName)]).Contents) {
             string path = (string)service.Props[0x6700001Fu];
             if (MAPIObject.PSTFiles[path] == null) {
                MAPIObject.PSTFiles[path] = new MAPIObject();
             }
             stores.Contents.Add(MAPIObject.PSTFiles[path]);
          }
-         *session = (IMAPISession*)Module1.Handle(stores);
+         *session = (IMAPISession*)NativeMethods.Handle(stores);
          return 0;
       }
 
       internal static int GetMsgStoresTable(IMAPISession* session, IMAPITable** table) {
-         *table = (IMAPITable*)Module1.Handle(((MAPIObject)Module1.Target(session)).Contents);
+         *table = (IMAPITable*)NativeMethods.Handle(((MAPIObject)NativeMethods.Target(session)).Contents);
          return 0;
       }
 
       internal static int OpenAddressBook(IMAPISession* session, IAddrBook** addrBook) {
-         *addrBook = (IAddrBook*)Module1.Handle(MAPIObject.AddressBook);
+         *addrBook = (IAddrBook*)NativeMethods.Handle(MAPIObject.AddressBook);
          return 0;
       }
 
       internal static int OpenMsgStore(IMAPISession* session, _SBinary* entryId, IMsgStore** store) {
-         *store = (IMsgStore*)Module1.Handle(Module1.Target(entryId));
+         *store = (IMsgStore*)NativeMethods.Handle(NativeMethods.Target(entryId));
          return 0;
       }
 
       internal static int OpenEntry(void* container, _SBinary* entryId, void** opened) {
-         *opened = Module1.Handle(Module1.Target(entryId == null ? container : entryId));
+         *opened = NativeMethods.Handle(NativeMethods.Target(entryId == null ? container : entryId));
          return 0;
       }
 
       internal static int GetHierarchyTable(void* container, IMAPITable** table) {
-         *table = (IMAPITable*)Module1.Handle(((MAPIObject)Module1.Target(container)).Children);
+         *table = (IMAPITable*)NativeMethods.Handle(((MAPIObject)NativeMethods.Target(container)).Children);
          return 0;
       }
 
       internal static int GetContentsTable(void* container, IMAPITable** table) {
-         *table = (IMAPITable*)Module1.Handle(((MAPIObject)Module1.Target(container)).Contents);
+         *table = (IMAPITable*)NativeMethods.Handle(((MAPIObject)NativeMethods.Target(container)).Contents);
          return 0;
       }
 
       internal static int HrQueryAllRows(IMAPITable* table, uint[] columns, out object[][] rows) {
-         ArrayList items = (ArrayList)Module1.Target(table);
+         ArrayList items = (ArrayList)NativeMethods.Target(table);
          rows = new object[items.Count][];
          for (int row = 0; row < items.Count; row = row + 1) {
             rows[row] = new object[columns.Length];
             for (int column = 0; column < columns.Length; column = column + 1) {
-               rows[row][column] = Module1.Prop((MAPIObject)items[row], columns[column]);
+               rows[row][column] = NativeMethods.Prop((MAPIObject)items[row], columns[column]);
             }
          }
          return 0;
       }
 
       internal static int HrGetOneProp(void* item, uint propTag, out object value) {
-         value = Module1.Prop((MAPIObject)Module1.Target(item), propTag);
+         value = NativeMethods.Prop((MAPIObject)NativeMethods.Target(item), propTag);
          return value == null ? unchecked((int)0x8004010F) : 0;
       }
    }
